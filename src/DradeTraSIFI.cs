@@ -279,9 +279,8 @@ namespace WelmeLin
         /// <param name="state"></param>
         public void Initialize(ushort state)
         {
-            // The state argument is not read. Every call performs a full restart.
             Disconnect();
-            Connect();
+            if (state.FromCrestronBool()) Connect();
         }
 
         /// <summary>
@@ -602,7 +601,6 @@ namespace WelmeLin
                     // Any other reply leaves it pending.
                     if (lastOut != null && lastOut.id == response.id) // if the response matches this request
                     {
-                        comm.GoodResponse();
                         lastOut.sender.ProcessResponse(lastOut, response); // process the response as part of that device
                         // Update coupled input/output loops
                         if (lastOut.method.Contains(InterfaceMap.STATUS.cmd + "." + MethodMap.POSITION.cmd))
@@ -630,6 +628,8 @@ namespace WelmeLin
                         // Clearing lastOut ensures a later duplicate of the same id is not matched
                         // again.
                         lastOut = null;
+                        // Only now may the next queued request go out: sending it sets lastOut.
+                        comm.GoodResponse();
                     }
                     // The first response of any kind proves the link works. It starts the queue
                     // and begins initializing components.

@@ -153,9 +153,8 @@ namespace WelmeLin
                 }
                 else if (buffer.Length() > 0)
                 {
-                    // The listener gets the socket's IncomingDataBuffer text and the number of
-                    // bytes from this callback.
-                    OnDataReceived(StringUtil.toString(myTCPClient.IncomingDataBuffer), numberOfBytesReceived);
+                    // The listener gets the received text, negotiation and NUL bytes removed.
+                    OnDataReceived(StringUtil.toString(buffer.ToArray()), buffer.Length());
                     buffer.Clear();
                 }
             }
@@ -192,7 +191,8 @@ namespace WelmeLin
 
         public void Disconnect()
         {
-            client.DisconnectFromServer();
+            if (client != null)
+                client.DisconnectFromServer();
             Dispose();
         }
 
@@ -231,8 +231,11 @@ namespace WelmeLin
         /// </summary>
         public void Dispose()
         {
-            client.Dispose();
-            client = null;
+            if (client != null)
+            {
+                client.Dispose();
+                client = null;
+            }
         }
     }
 }
