@@ -35,6 +35,7 @@ namespace SdnDevice
         readonly Dictionary<string, Motion> motions = new Dictionary<string, Motion>();
         readonly List<TcpListener> listeners = new List<TcpListener>();
         readonly List<TcpClient> clients = new List<TcpClient>();
+        public readonly List<Session> sessions = new List<Session>();
         readonly Timer ticker;
 
         public Device(string user, string password, IEnumerable<string> nodes, Dictionary<string, List<string>> groups)
@@ -66,11 +67,13 @@ namespace SdnDevice
         /// </summary>
         public Session Open(bool telnet, Action<string> send)
         {
-            return new Session(this, telnet, text =>
+            Session session = new Session(this, telnet, text =>
             {
                 Console.WriteLine("-> " + text.TrimEnd());
                 send(text);
             });
+            lock (sessions) sessions.Add(session);
+            return session;
         }
 
         public void Listen(int port, bool telnet)
