@@ -300,7 +300,7 @@ namespace WelmeLin.Tests
             components[0].StatusPosition();
             WaitFor("c1.position", 90);
             Assert.NotEmpty(debug);
-            Assert.All(debug, x => Assert.Matches(@"^DradeTra\[ " + processorID + @" \]\[ .* \]$", x.Replace("\r", "")));
+            Assert.All(debug, x => Assert.Matches(@"^DradeTra\[ " + processorID + @" \]\[ .* \]$", x));
 
             driver.EnableDebug(0);
             int count = debug.Count;
