@@ -581,7 +581,7 @@ namespace WelmeLin
                             foreach (Component c in components) c.ProcessSeqResponse(seqResp);
                         }
                     }
-                    else if (lastOut.sender == this) response = JsonConvert.DeserializeObject<HeartbeatResponse>(msg.Replace("\r", ""));
+                    else if (lastOut != null && lastOut.sender == this) response = JsonConvert.DeserializeObject<HeartbeatResponse>(msg.Replace("\r", ""));
                     else if (msg.Contains("error"))
                     {
                         response = JsonConvert.DeserializeObject<ErrorResponse>(msg.Replace("\r", ""));

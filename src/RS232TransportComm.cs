@@ -68,11 +68,12 @@ namespace WelmeLin
                 {
 
                     // Lines are passed on ending in a lone CR. DataReceived strips CR before
-                    // parsing JSON, so both link types reach the parser in the same form.
-                    buffer = buffer.Replace("\r\n", "\r");
-                    byte[] data = StringUtil.toByteArray(buffer);
+                    // parsing JSON, so both link types reach the parser in the same form. Text after
+                    // the last CRLF is the start of the next line and stays in the buffer.
+                    int end = buffer.LastIndexOf("\r\n") + 2;
+                    byte[] data = StringUtil.toByteArray(buffer.Substring(0, end).Replace("\r\n", "\r"));
+                    buffer = buffer.Substring(end);
                     if (transportListener != null) transportListener.DataReceived(StringUtil.toString(data), data.Length);
-                    buffer = String.Empty;
                 }
             }
             catch { }

@@ -107,9 +107,10 @@ namespace WelmeLin
                 // together with any bytes in front of it.
                 while ((idx = buffer.IndexOf(TELNET_IAC)) >= 0)
                 {
-                    // With fewer than three bytes buffered, no complete command can be present.
-                    if (buffer.Length() < 3)
-                        break;
+                    // With fewer than three bytes from the escape on, the command is not complete: the
+                    // buffer is kept until the next read brings the rest.
+                    if (buffer.Length() - idx < 3)
+                        return;
 
                     ByteBuffer temp = buffer.SubByteBuffer(idx, idx + 3);
 
@@ -164,8 +165,9 @@ namespace WelmeLin
             }
             finally
             {
-                // Start receiving data again
-                client.ReceiveDataAsync(myClient_TCPClientReceiveCallback);
+                // Start receiving data again, unless Disconnect or Dispose has let the client go
+                if (client != null)
+                    client.ReceiveDataAsync(myClient_TCPClientReceiveCallback);
             }
         }
 

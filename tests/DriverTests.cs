@@ -135,6 +135,13 @@ namespace WelmeLin.Tests
             WaitInitialized(100, 60, 100);
             // The device asked DO 24 and WILL 3: the driver answered WONT 24 and DONT 3.
             Assert.Equal(new[] { "252 24", "254 3" }, device.sessions.Single().Options);
+
+            // A short reply after the longer seq messages is read without what they left behind.
+            components[0].MoveTo(90);
+            WaitFor("c1.position", 90);
+            SetDevicePosition("A1", 40);
+            components[0].StatusPosition();
+            WaitFor("c1.position", 60);
         }
 
         [Fact]
@@ -145,6 +152,16 @@ namespace WelmeLin.Tests
             WaitInitialized(100, 100, 100);
             Assert.Equal(new[] { "admin\r", "secret\r" }, sent.Take(2));
             Assert.All(sent, x => Assert.EndsWith("\r", x));
+
+            // Serial reads split lines anywhere: a read that ends one line and starts the next
+            // must keep the start for the next read.
+            string first = "{\"method\":\"sdn.move.seq\",\"params\":{\"seq\":" + components[0].seqID + ",\"position\":70}}";
+            string second = "{\"method\":\"sdn.move.seq\",\"params\":{\"seq\":" + components[1].seqID + ",\"position\":40}}";
+            driver.RS232Response(first.Substring(0, 20));
+            driver.RS232Response(first.Substring(20) + "\r\n" + second.Substring(0, 20));
+            driver.RS232Response(second.Substring(20) + "\r\n");
+            WaitFor("c1.position", 30);
+            WaitFor("c2.position", 60);
         }
 
         [Fact]

@@ -83,16 +83,17 @@ namespace WelmeLin.Tests
             Assert.True(SpinWait.SpinUntil(() => owner.strikeouts == 1, 2000));
             Assert.Equal(2, owner.heartbeats);
 
-            // A heartbeat received between ticks starts the count again.
+            // A heartbeat received between ticks starts the count again: three ticks go by with no
+            // strikeout. The ticks are counted, not timed, as a busy machine may run them late.
             owner.heartbeatTime = 200;
             int heartbeats = owner.heartbeats;
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < 100 && owner.heartbeats < heartbeats + 3; i++)
             {
                 comm.ReceivedHeartbeat();
-                Thread.Sleep(100);
+                Thread.Sleep(50);
             }
             Assert.Equal(1, owner.strikeouts);
-            Assert.True(owner.heartbeats > heartbeats);
+            Assert.True(owner.heartbeats >= heartbeats + 3);
             comm.Stop();
         }
 

@@ -333,6 +333,7 @@ namespace WelmeLin.Components
 
         public override void Dispose()
         {
+            StopPollTimer();
         }
 
         public override void GetInitialized()
