@@ -256,7 +256,7 @@ namespace WelmeLin
         }
 
         /// <summary>
-        /// Test Seed: stop communicating, releasing all resources
+        /// Stop communicating, releasing all resources
         /// </summary>
         public void Disconnect()
         {
@@ -495,7 +495,7 @@ namespace WelmeLin
         }
 
         /// <summary>
-        /// Test Seed: add request to the queue
+        /// Add request to the queue
         /// </summary>
         /// <param name="request"></param>
         public void Enqueue(Request request)
