@@ -14,14 +14,14 @@ namespace WelmeLin
     /// </summary>
     public class TelnetTransportComm : ITCPTransport
     {
-        private const int BUFFERSIZE = (1024);     // pointless right now, but an
+        private const int BUFFERSIZE = 1024;       // pointless right now, but an
                                                    //   arbitrary value
-        public const byte TELNET_IAC = (byte)255;	// Telnet escape marker
-        public const byte TELNET_WILL = (byte)251;
-        public const byte TELNET_WONT = (byte)252;
-        public const byte TELNET_DO = (byte)253;
-        public const byte TELNET_DONT = (byte)254;
-        public const byte TELNET_ECHO = (byte)1;
+        public const byte TELNET_IAC = 255;	// Telnet escape marker
+        public const byte TELNET_WILL = 251;
+        public const byte TELNET_WONT = 252;
+        public const byte TELNET_DO = 253;
+        public const byte TELNET_DONT = 254;
+        public const byte TELNET_ECHO = 1;
 
         private string ip;
         private string username;
