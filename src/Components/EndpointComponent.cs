@@ -2,7 +2,7 @@ using System;
 
 using Crestron.SimplSharp;
 
-using CCI_Library        ;
+using CCI_Library;
 using static CCI_Library.CrestronSimplPlusHelper;
 
 
@@ -63,14 +63,14 @@ namespace WelmeLin.Components
         public void StatusPing()
         {
             Request request = Builder.GetRequest(this, type, deviceID, SystemMap.UAI, InterfaceMap.STATUS, MethodMap.PING);
-            // Status queries are enqueued at priority 1 and movement commands at 0.
-            Enqueue(request, 1);
+            // Status queries go on the poll queue and movement commands on the command queue.
+            Enqueue(request, DradeTraSIFI.POLL_QUEUE);
         }
 
         public void StatusInfo()
         {
             Request request = Builder.GetRequest(this, type, deviceID, SystemMap.UAI, InterfaceMap.STATUS, MethodMap.INFO);
-            Enqueue(request, 1);
+            Enqueue(request, DradeTraSIFI.POLL_QUEUE);
         }
 
         public void StatusPosition()
@@ -78,7 +78,7 @@ namespace WelmeLin.Components
             // Position is always asked of the device as a TARGET, even when moves are sent to the
             // group.
             Request request = Builder.GetRequest(this, ParamMap.TARGET, deviceID, SystemMap.UAI, InterfaceMap.STATUS, MethodMap.POSITION);
-            Enqueue(request, 1);
+            Enqueue(request, DradeTraSIFI.POLL_QUEUE);
         }
 
         public void MoveUp()
@@ -93,7 +93,7 @@ namespace WelmeLin.Components
                 Parameter seqID = new SeqParameter(this.seqID);
 
                 Request request = Builder.GetRequest(this, type, current_ID, SystemMap.UAI, InterfaceMap.MOVE, MethodMap.UP, new System.Collections.Generic.List<Parameter> { seqID });
-                Enqueue(request, 0);
+                Enqueue(request, DradeTraSIFI.CMD_QUEUE);
             }
         }
 
@@ -106,7 +106,7 @@ namespace WelmeLin.Components
                 Parameter seqID = new SeqParameter(this.seqID);
 
                 Request request = Builder.GetRequest(this, type, current_ID, SystemMap.UAI, InterfaceMap.MOVE, MethodMap.DOWN, new System.Collections.Generic.List<Parameter> { seqID });
-                Enqueue(request, 0);
+                Enqueue(request, DradeTraSIFI.CMD_QUEUE);
             }
         }
 
@@ -119,7 +119,7 @@ namespace WelmeLin.Components
                 Parameter seqID = new SeqParameter(this.seqID);
 
                 Request request = Builder.GetRequest(this, type, current_ID, SystemMap.UAI, InterfaceMap.MOVE, MethodMap.STOP, new System.Collections.Generic.List<Parameter> { seqID });
-                Enqueue(request, 0);
+                Enqueue(request, DradeTraSIFI.CMD_QUEUE);
             }
         }
 
@@ -138,7 +138,7 @@ namespace WelmeLin.Components
 
                 Request request = Builder.GetRequest(this, type, current_ID, SystemMap.UAI, InterfaceMap.MOVE, MethodMap.TO, new System.Collections.Generic.List<Parameter> { destinationPosition, positionType, seqID });
 
-                Enqueue(request, 0);
+                Enqueue(request, DradeTraSIFI.CMD_QUEUE);
             }
         }
 
@@ -156,7 +156,7 @@ namespace WelmeLin.Components
                 // sequence parameter.
                 Request request = Builder.GetRequest(this, type, current_ID, SystemMap.UAI, InterfaceMap.MOVE, MethodMap.RELATIVE, new System.Collections.Generic.List<Parameter> { destinationValue, valueType, direction });
 
-                Enqueue(request, 0);
+                Enqueue(request, DradeTraSIFI.CMD_QUEUE);
             }
         }
 
@@ -172,7 +172,7 @@ namespace WelmeLin.Components
 
                 Request request = Builder.GetRequest(this, type, current_ID, SystemMap.UAI, InterfaceMap.MOVE, MethodMap.RELATIVE, new System.Collections.Generic.List<Parameter> { destinationValue, valueType, direction });
 
-                Enqueue(request, 0);
+                Enqueue(request, DradeTraSIFI.CMD_QUEUE);
             }
         }
 
@@ -186,7 +186,7 @@ namespace WelmeLin.Components
 
                 Request request = Builder.GetRequest(this, type, current_ID, SystemMap.UAI, InterfaceMap.MOVE, MethodMap.NEXT, new System.Collections.Generic.List<Parameter> { seqID });
 
-                Enqueue(request, 0);
+                Enqueue(request, DradeTraSIFI.CMD_QUEUE);
             }
         }
 
@@ -200,7 +200,7 @@ namespace WelmeLin.Components
 
                 Request request = Builder.GetRequest(this, type, current_ID, SystemMap.UAI, InterfaceMap.MOVE, MethodMap.PREV, new System.Collections.Generic.List<Parameter> { seqID });
 
-                Enqueue(request, 0);
+                Enqueue(request, DradeTraSIFI.CMD_QUEUE);
             }
         }
 
@@ -215,7 +215,7 @@ namespace WelmeLin.Components
 
                 Request request = Builder.GetRequest(this, type, current_ID, SystemMap.UAI, InterfaceMap.MOVE, MethodMap.IP, new System.Collections.Generic.List<Parameter> { destinationValue, seqID });
 
-                Enqueue(request, 0);
+                Enqueue(request, DradeTraSIFI.CMD_QUEUE);
             }
         }
 
